@@ -379,9 +379,9 @@ namespace AmvFavor
 					new System.IO.StreamReader(resStream, enc);
 				
 				bool inVp=false;
-				while(sr.Peek() > -1){
-					// 受信ストリームを1行ごと読み込む
-					string str = sr.ReadLine();
+				string str;
+				// 受信ストリームを1行ごと読み込む
+				while((str = sr.ReadLine()) != null){
 					System.Console.WriteLine("AccessVpInfo-Resp:{0}", str);
 					if(str.StartsWith("VP-REP=0")){
 						inVp=true;
