@@ -351,15 +351,15 @@ namespace AmvFavor
 			// Bodyほうのキーが12桁のときは、最初の2文字を落とした8桁を抜き出す
 			// （12桁で無いときは Bodyほうのキーをそのまま使う）。
 			// Termほうのキーに対しては、なにもしない。
-			string b;
+			string blk;
 			if (Setting.bodyLcsKey.Length == 12){
-				b = Setting.bodyLcsKey.Substring(2,8);
+				blk = Setting.bodyLcsKey.Substring(2,8);
 			}else{
-				b = Setting.bodyLcsKey;
+				blk = Setting.bodyLcsKey;
 			}
 
 			string url= Setting.cgiurl + "ama-fav.cgi?sv=" +
-				Setting.ver + "&blk=" + b +"&flk="+ thisKey;
+				Setting.ver + "&blk=" + blk +"&flk="+ thisKey;
 			int retval=-99;
 			try{
 				System.Console.WriteLine("AccessVpInfo-URL:{0}", Setting.cgiurl + "ama-fav.cgi");
